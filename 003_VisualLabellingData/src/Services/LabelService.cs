@@ -30,7 +30,7 @@ public sealed class LabelService : ILabelService
         // The count covers only the open project's database, so the label limit applies per
         // project.
         if (await db.Labels.CountAsync() >= limit)
-            throw new TierLimitException(ProFeature.UnlimitedLabels,
+            throw new TierLimitException(ProFeature.MultipleLabels,
                 $"The free tier allows {limit} label per project. Upgrade to Pro for unlimited labels.");
         // Starts at -1 when the project has no labels, so the first label gets SortOrder 0 and
         // each new one goes after the current maximum.

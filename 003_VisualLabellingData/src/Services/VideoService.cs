@@ -117,9 +117,9 @@ public sealed class VideoService : IVideoService
             // comes from the proxy's probe, not the source's.
             TimeSpan? captureAt = TimeSpan.FromSeconds(Math.Min(0.5, probe.DurationSeconds / 2));
             await FFMpeg.SnapshotAsync(
-                inputPath: videoPath,
-                outputPath: thumbnailPath,
-                captureAt: captureAt);
+                input: videoPath,
+                output: thumbnailPath,
+                captureTime: captureAt);
         }
         catch (Exception)
         {
@@ -263,9 +263,9 @@ public sealed class VideoService : IVideoService
         try
         {
             await FFMpeg.SnapshotAsync(
-                inputPath: mediaFull,
-                outputPath: Path.Combine(project.FolderPath, thumbRelative),
-                captureAt: TimeSpan.Zero);
+                input: mediaFull,
+                output: Path.Combine(project.FolderPath, thumbRelative),
+                captureTime: TimeSpan.Zero);
         }
         catch (Exception)
         {
