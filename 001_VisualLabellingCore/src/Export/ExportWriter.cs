@@ -57,7 +57,7 @@ public static class ExportWriter
     {
         foreach (var extension in ImageSequence.SupportedExtensions)
         {
-            // Original frames are named by their 1-based index padded to six digits, e.g. frame 42
+            // Original frames are named by their 0-based index padded to six digits, e.g. frame 42
             // is "000042.png"; the first supported extension found wins.
             var candidate = Path.Combine(framesDirectory, $"{frame:D6}{extension}");
             if (File.Exists(candidate)) return candidate;
@@ -66,14 +66,15 @@ public static class ExportWriter
     }
 
     /// <summary>
-    /// Extracts the given 1-based frame as a JPEG. ffmpeg seeks to the middle of the
-    /// frame's interval (so a quantized timestamp decodes to that source frame) and
-    /// emits a single image.
+    /// Extracts the given 0-based frame as a JPEG. ffmpeg seeks to the midpoint between
+    /// the previous frame and this one (so a quantized timestamp decodes to that source
+    /// frame) and emits a single image.
     /// </summary>
     public static async Task ExtractFrameAsync(
         string mediaPath, string imagePath, int frame, double fps, CancellationToken ct)
     {
-        // Frame f (0-based f = frame - 1) covers [f, f+1) / fps; seek to its middle.
+        // Frame f covers [f, f+1) / fps. An input seek decodes and drops every frame that starts
+        // before the seek point, so seeking half a frame before f keeps frame f as the first one.
         var timestampSeconds = Math.Max(0.0, (frame - 0.5) / fps);
 
         // The seek is placed on the input, so ffmpeg seeks before decoding; "-q:v 2" sets high
@@ -92,6 +93,37 @@ public static class ExportWriter
         if (!success || !File.Exists(imagePath))
             throw new InvalidOperationException(
                 $"ffmpeg failed to extract frame at {timestampSeconds:0.###}s from '{mediaPath}'.");
+    }
+
+    /// <summary>Writes one frame's label file (empty for a background frame).</summary>
+    public static Task WriteLabelFileAsync(
+        string labelsDirectory, string stem, IReadOnlyCollection<string> lines, CancellationToken ct) =>
+        File.WriteAllTextAsync(Path.Combine(labelsDirectory, stem + ".txt"),
+            lines.Count == 0 ? "" : string.Join("\n", lines) + "\n", ct);
+
+    /// <summary>
+    /// Writes the Ultralytics data.yaml: the split image folders, the pose keypoint shape and flip
+    /// order when a schema is given, and the class names in class-id order (names last, the block
+    /// YoloLabelParser reads back).
+    /// </summary>
+    public static Task WriteDataYamlAsync(
+        string outputDirectory, IEnumerable<string> splits, IEnumerable<string> names,
+        KeypointSchema? pose, CancellationToken ct)
+    {
+        var yaml = new System.Text.StringBuilder();
+        yaml.Append("path: ").Append(outputDirectory).Append('\n');
+        foreach (var split in splits)
+            yaml.Append(split).Append(": images/").Append(split).Append('\n');
+        if (pose is not null)
+        {
+            yaml.Append("kpt_shape: [").Append(pose.Keypoints.Count).Append(", 3]\n");
+            if (pose.FlipIdx is { } flip)
+                yaml.Append("flip_idx: [").Append(string.Join(", ", flip)).Append("]\n");
+        }
+        yaml.Append("names:\n");
+        foreach (var (name, id) in names.Select((n, i) => (n, i)))
+            yaml.Append("  ").Append(id).Append(": ").Append(name).Append('\n');
+        return File.WriteAllTextAsync(Path.Combine(outputDirectory, "data.yaml"), yaml.ToString(), ct);
     }
 
     /// <summary>Makes a string safe to use as part of a filename.</summary>
