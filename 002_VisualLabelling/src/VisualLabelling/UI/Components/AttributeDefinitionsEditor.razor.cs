@@ -21,7 +21,7 @@ public partial class AttributeDefinitionsEditor : ComponentBase
     private static string Describe(AttributeValueType type) => type switch
     {
         AttributeValueType.Bool => "Yes / no",
-        AttributeValueType.Options => "One of a list",
+        AttributeValueType.Enum => "One of a list",
         AttributeValueType.Number => "Number",
         _ => "Text"
     };

@@ -29,7 +29,7 @@ public partial class ExportDialog : ComponentBase
     private int _testPercent;
     private int _stride = 1;
     private int _seed = 42;
-    private SplitGranularity _granularity = SplitGranularity.Contiguous;
+    private SplitGranularity _granularity = SplitGranularity.ContiguousChunk;
     private int _backgroundPercent;
     private int _dedupe;
 
@@ -61,7 +61,7 @@ public partial class ExportDialog : ComponentBase
 
     private string GranularityHint => _granularity switch
     {
-        SplitGranularity.Contiguous =>
+        SplitGranularity.ContiguousChunk =>
             "Runs of about a second stay together, so near-duplicate frames never straddle the split.",
         SplitGranularity.Video =>
             "Each video goes entirely to one split. Needs several videos to hit the requested percentages.",

@@ -130,7 +130,7 @@ public sealed class EditorState
         // The check compares the current frame against MaxAnnotatableFrame, so a frame exactly at
         // the limit is still allowed.
         if (CanAnnotateCurrentFrame) return true;
-        RequestUpgrade(ProFeature.UnlimitedAnnotationLength,
+        RequestUpgrade(ProFeature.FullVideoLength,
             $"The free tier annotates the first {Limits.MaxAnnotatableSeconds:0} seconds of a video. " +
             "Upgrade to Pro to annotate the whole clip.");
         return false;

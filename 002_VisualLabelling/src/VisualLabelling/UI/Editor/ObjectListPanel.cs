@@ -277,7 +277,7 @@ public class ObjectListPanel : ComponentBase, IDisposable
                         __builder.CloseElement();
                         switch (definition.ValueType)
                         {
-                            case AttributeValueType.Boolean:
+                            case AttributeValueType.Bool:
                                 __builder.OpenElement(95, "input");
                                 __builder.AddAttribute(96, "type", "checkbox");
                                 // Any stored value other than exactly "true" shows as unchecked.
@@ -288,7 +288,7 @@ public class ObjectListPanel : ComponentBase, IDisposable
                                 __builder.AddAttribute(99, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => SetAttribute(selected, definition, e.Value is true ? BoolTrue : null)));
                                 __builder.CloseElement();
                                 break;
-                            case AttributeValueType.Select:
+                            case AttributeValueType.Enum:
                                 __builder.OpenElement(100, "select");
                                 // Maps null to the empty value so the "—" option is selected when
                                 // no value is stored.

@@ -184,12 +184,12 @@ public class Timeline : ComponentBase, IDisposable
     /// <summary>"10s" style label for the free-tier chip.</summary>
     private string FreeSecondsLabel => $"{State.Limits.MaxAnnotatableSeconds:0}s";
 
-    // The Pro feature this lock is for is ModelExport.
+    // The Pro feature this lock is for is FullVideoLength.
     private string LockedTitle =>
         $"The free tier annotates the first {State.Limits.MaxAnnotatableSeconds:0} seconds. " +
         $"The rest of the video still plays — upgrade to Pro to annotate it.";
 
-    private void RequestUpgrade() => State.RequestUpgrade(ProFeature.ModelExport, LockedTitle);
+    private void RequestUpgrade() => State.RequestUpgrade(ProFeature.FullVideoLength, LockedTitle);
 
     private void SelectRow(TrackedObject track, bool additive)
     {

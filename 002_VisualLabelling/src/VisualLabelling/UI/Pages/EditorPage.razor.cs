@@ -4,7 +4,6 @@ using global::VisualLabelling.UI.Editor;
 using global::VisualLabelling.UI.Layout;
 using global::VisualLabelling.UI.Pages;
 using global::VisualLabelling.Core.Abstractions;
-using global::VisualLabelling.Core.Geometry;
 using global::VisualLabelling.Core.Licensing;
 using global::VisualLabelling.Core.Models;
 using global::VisualLabelling.Core.Services;

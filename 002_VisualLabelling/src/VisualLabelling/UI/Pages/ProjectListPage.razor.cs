@@ -273,7 +273,7 @@ public class ProjectListPage : ComponentBase, IDisposable
         if (SlotIsFull)
         {
             ShowUpgrade(
-                ProFeature.UnlimitedProjects,
+                ProFeature.MultipleProjects,
                 $"The free tier keeps {License.Limits.MaxProjects} project at a time.");
             return;
         }
