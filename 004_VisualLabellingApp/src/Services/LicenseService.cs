@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -51,12 +53,12 @@ public sealed class LicenseService : ILicenseService
 
     public LicenseTier Tier =>
         _state is { LicenseKey: not null, LicenseValid: true } && !OfflineGraceExpired
-            ? LicenseTier.Personal
+            ? LicenseTier.Pro
             : LicenseTier.Free;
 
     public TierLimits Limits => TierLimits.For(Tier);
 
-    public bool IsPro => Tier == LicenseTier.Personal;
+    public bool IsPro => Tier == LicenseTier.Pro;
 
     public string? LicenseKey => _state.LicenseKey;
 
