@@ -14,7 +14,7 @@ public sealed class TestLicense : ILicenseService
     public LicenseTier Tier { get; set; } = LicenseTier.Free;
     public TierLimits Limits => TierLimits.For(Tier);
     public bool IsPro => Tier == LicenseTier.Pro;
-    public string? LicenseKey => null;
+    public string? LicenseKey { get; set; }
     public string? ServerTierName => null;
     public DateTime? ExpiresUtc => null;
     public DateTime? LastValidatedUtc => null;
@@ -23,7 +23,12 @@ public sealed class TestLicense : ILicenseService
     public event Action? Changed;
     public Task<ActivationOutcome> ActivateAsync(string licenseKey, CancellationToken ct = default) =>
         Task.FromResult(new ActivationOutcome(false, "Activation failed."));
-    public Task DeactivateAsync(CancellationToken ct = default) { Changed?.Invoke(); return Task.CompletedTask; }
+    public Task DeactivateAsync(CancellationToken ct = default)
+    {
+        (Tier, LicenseKey) = (LicenseTier.Free, null);
+        Changed?.Invoke();
+        return Task.CompletedTask;
+    }
     public Task RevalidateAsync(CancellationToken ct = default) => Task.CompletedTask;
 }
 

@@ -96,4 +96,30 @@ public class ProjectPageTests
         await page.Find("button[title^='Delete this attribute']").ClickAsync(new());
         Assert.Empty(await t.Env.Attributes.GetDefinitionsAsync());
     }
+
+    [Fact]
+    public async Task Footage_is_added_shown_with_its_thumbnail_opened_deleted_and_the_project_closed()
+    {
+        await using var t = new UiTest();
+        var project = await t.Env.CreateAsync();
+        var page = t.Ui.Render<ProjectPage>();
+        t.Dialogs.Answers.Enqueue(Clips.Make(t.Env.Root, "walk.mp4"));
+
+        await page.WaitForElement(".vl-section-header button.vl-primary").ClickAsync(new());
+        page.WaitForElement(".vl-thumb", TimeSpan.FromSeconds(30));
+        var video = Assert.Single(await t.Env.Videos.GetVideosAsync());
+        Assert.Equal("media://" + video.ThumbnailRelativePath!.Replace('\\', '/'), page.Find(".vl-thumb").GetAttribute("src"));
+        Assert.Contains("Add a label before you annotate.", page.Markup);
+
+        await page.Find(".vl-row-actions button.vl-primary").ClickAsync(new());
+        Assert.EndsWith($"/editor/{video.Id}", t.Url);
+
+        await page.Find(".vl-row-actions button.vl-danger-btn").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".vl-thumb")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(project.FolderPath, "media")));
+
+        await page.Find(".vl-project-header button:not(.vl-primary)").ClickAsync(new());
+        Assert.Null(t.Env.Projects.Current);
+        Assert.Equal("http://localhost/", t.Url);
+    }
 }

@@ -64,4 +64,20 @@ public class ShellTests
         Assert.Equal("ABCD-1234-EFGH", page.Find(".vl-activate-row input").GetAttribute("value"));
         Assert.Equal("FREE", page.Find(".vl-tier-chip").TextContent);
     }
+
+    [Fact]
+    public async Task Licence_page_shows_a_pro_licence_masked_and_deactivates_it()
+    {
+        await using var t = new UiTest();
+        (t.Env.License.Tier, t.Env.License.LicenseKey) = (VisualLabelling.Core.Licensing.LicenseTier.Pro, "ABCD-EFGH-IJKL-MNOP");
+        var page = t.Ui.Render<LicensePage>();
+
+        Assert.Equal(["ABCD…MNOP", "Pro", "Never (perpetual)", "not yet"], page.FindAll(".vl-detail-list dd").Take(4).Select(d => d.TextContent));
+        Assert.EndsWith(" · 0123456789ab…", page.FindAll(".vl-detail-list dd")[4].TextContent);
+
+        await page.Find("button.vl-danger-btn").ClickAsync(new());
+        Assert.Equal("This device has been deactivated.", page.Find(".vl-progress").TextContent);
+        Assert.Equal("FREE", page.Find(".vl-tier-chip").TextContent);
+        Assert.NotEmpty(page.FindAll(".vl-activate-row input"));
+    }
 }
