@@ -13,7 +13,7 @@ public class EditorTests
     private const string Player = "./_content/VisualLabelling.UI/js/videoPlayer.js";
 
     /// <summary>The editor page on a 640x480 video row of the given length at 30 fps.</summary>
-    private static async Task<(IRenderedComponent<EditorPage> Page, EditorState State, Video Video)> OpenAsync(UiTest t, int frames = 90)
+    internal static async Task<(IRenderedComponent<EditorPage> Page, EditorState State, Video Video)> OpenAsync(UiTest t, int frames = 90)
     {
         await t.Env.CreateAsync();
         await t.Env.Labels.AddAsync("car", "#ff0000");
@@ -25,7 +25,7 @@ public class EditorTests
         return (page, controls.Instance.State, video);
     }
 
-    private static IEnumerable<object?[]> Calls(UiTest t, string identifier) =>
+    internal static IEnumerable<object?[]> Calls(UiTest t, string identifier) =>
         t.Ui.JSInterop.Invocations.Where(i => i.Identifier == identifier).Select(i => i.Arguments.ToArray());
 
     [Fact]
