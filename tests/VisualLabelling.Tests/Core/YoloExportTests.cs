@@ -162,4 +162,29 @@ public class YoloExportTests
                 $"frame {frame}: got ({r}, {g}, {b}), expected {colours[frame]}");
         }
     }
+
+    [Fact]
+    public async Task Image_folder_exports_its_original_frames_under_the_same_stems()
+    {
+        using var env = new TestProject();
+        await env.CreateAsync();
+        var car = await env.Labels.AddAsync("car", "#ff0000");
+        var stills = Path.Combine(env.Root, "stills");
+        string[] colours = ["red", "lime", "blue"];
+        for (int i = 0; i < 3; i++) Clips.Image(stills, $"shot{i + 1}.png", color: colours[i]);
+        var video = await env.Videos.ImportImageFolderAsync(stills);
+        await env.Annotations.CreateTrackAsync(video.Id, car.Id, ShapeType.Box, 0, new BoxGeometry { X = 1, Y = 1, W = 20, H = 20 });
+        var service = new YoloExportService(env.Projects, env.Videos, env.Labels, env.Annotations, env.License);
+
+        var result = await service.ExportAsync(new ExportOptions("stills", YoloTask.Detect, ValFraction: 0));
+
+        Assert.Equal(3, result.TrainImages);
+        for (int frame = 0; frame < 3; frame++)
+        {
+            var stem = ExportWriter.Stem(video, frame);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(stills, $"shot{frame + 1}.png")),
+                File.ReadAllBytes(Path.Combine(result.OutputDirectory, "images", "train", stem + ".png")));
+            Assert.True(File.Exists(Path.Combine(result.OutputDirectory, "labels", "train", stem + ".txt")));
+        }
+    }
 }
