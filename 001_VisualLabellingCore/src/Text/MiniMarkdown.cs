@@ -66,5 +66,6 @@ public static partial class MiniMarkdown
     [GeneratedRegex(@"^([-*+]|\d+\.)\s+(.*)$")] private static partial Regex ItemPattern();
     [GeneratedRegex(@"\[([^\]]+)\]\(([^)\s]+)\)")] private static partial Regex LinkPattern();
     [GeneratedRegex(@"\*\*(.+?)\*\*")] private static partial Regex BoldPattern();
-    [GeneratedRegex(@"(\*|_)(.+?)\1")] private static partial Regex ItalicPattern();
+    // Not inside a word, so snake_case names and link addresses keep their underscores.
+    [GeneratedRegex(@"(?<![\w/])(\*|_)(?!\s)(.+?)(?<!\s)\1(?!\w)")] private static partial Regex ItalicPattern();
 }
