@@ -42,7 +42,7 @@ export function seek(video, seconds) {
 }
 
 export function play(video) {
-    return video.play();
+    return video.play().catch(() => {});
 }
 
 export function pause(video) {

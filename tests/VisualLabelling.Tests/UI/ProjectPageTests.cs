@@ -30,6 +30,7 @@ public class ProjectPageTests
         Assert.Empty(page.FindAll("input[placeholder='New label name']"));
         page.Find(".vl-label-locked button").Click();
         Assert.Contains("Unlimited labels", page.Find(".vl-upgrade-modal li.vl-selected").TextContent);
+        Assert.Equal("The free tier allows 1 label per project.", page.Find(".vl-upgrade-reason").TextContent.Trim());
 
         t.Env.License.Tier = LicenseTier.Pro;
         page = t.Ui.Render<ProjectPage>();
