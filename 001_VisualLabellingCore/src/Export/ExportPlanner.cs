@@ -24,7 +24,7 @@ public static class ExportPlanner
         int stride = Math.Max(1, options.FrameStride);
         var items = new List<(Video Video, int Frame, List<EffectiveAnnotation> Annotations)>();
         var present = new HashSet<int>();
-        var perVideo = new List<(Video Video, HashSet<int> Annotated, int EndFrame)>();
+        var perVideo = new List<(Video Video, HashSet<int> Annotated, int Kept, int EndFrame)>();
 
         foreach (var video in videos)
         {
@@ -64,7 +64,7 @@ public static class ExportPlanner
             }
             // The video is recorded only when it has participating tracks, so background frames
             // never come from videos without any.
-            perVideo.Add((video, annotatedSet, endFrame));  // per-video tuple for the background pass
+            perVideo.Add((video, annotatedSet, annotatedSet.Count, endFrame));  // per-video tuple for the background pass
         }
 
         // The check runs before dedup and background sampling, so a task with no annotations fails
@@ -75,7 +75,7 @@ public static class ExportPlanner
         if (options.MinFrameDifference > 0 && frameHashes is not null)
         {
             var vh = new Dictionary<(int, int), ulong>();
-            foreach (var (vid, _, _) in perVideo)
+            foreach (var (vid, _, _, _) in perVideo)
             {
                 ct.ThrowIfCancellationRequested();
                 // A later hash for the same video and frame overwrites an earlier one.
@@ -90,10 +90,10 @@ public static class ExportPlanner
             var survivors = items.Select(i => (i.Item1.Id, i.Item2)).ToHashSet();
             for (int k = 0; k < perVideo.Count; k++)   // background pass works off the kept set
             {
-                var (video, annotatedSet, endFrame) = perVideo[k];
-                // Background sampling treats frames dropped as duplicates as free, so a removed
-                // annotated frame can come back as an empty background frame.
-                perVideo[k] = (video, annotatedSet.Where(f => survivors.Contains((video.Id, f))).ToHashSet(), endFrame);
+                var (video, annotatedSet, _, endFrame) = perVideo[k];
+                // Only the kept frames count towards the background share; frames dropped as
+                // duplicates stay in the annotated set, so none comes back as an empty background frame.
+                perVideo[k] = (video, annotatedSet, annotatedSet.Count(f => survivors.Contains((video.Id, f))), endFrame);
             }
         }
 
@@ -117,17 +117,17 @@ public static class ExportPlanner
     }
 
     /// <summary>
-    /// ~<paramref name="fraction"/> of each video's annotated frame count as empty background frames,
-    /// sampled on the stride from frames that are not among the video's annotated frames.
+    /// ~<paramref name="fraction"/> of each video's kept annotated frame count as empty background
+    /// frames, sampled on the stride from frames that are not among the video's annotated frames.
     /// </summary>
     private static List<(Video Video, int Frame, List<EffectiveAnnotation> Annotations)> PickBackgroundFrames(
-        List<(Video Video, HashSet<int> Annotated, int EndFrame)> perVideo, int stride, double fraction)
+        List<(Video Video, HashSet<int> Annotated, int Kept, int EndFrame)> perVideo, int stride, double fraction)
     {
         var pick = new List<(Video Video, int Frame, List<EffectiveAnnotation> Annotations)>();
-        foreach (var (video, annotated, endFrame) in perVideo)
+        foreach (var (video, annotated, kept, endFrame) in perVideo)
         {
-            // fraction is relative to the annotated frame count of the video
-            int want = (int)Math.Round(annotated.Count * Math.Clamp(fraction, 0, 1));
+            // fraction is relative to the kept annotated frame count of the video
+            int want = (int)Math.Round(kept * Math.Clamp(fraction, 0, 1));
             // A fraction that rounds to zero, e.g. 0.1 of 4 annotated frames, adds no background
             // for that video.
             if (want == 0) continue;

@@ -100,8 +100,8 @@ public static class ImageSequence
         sb.Append("ffconcat version 1.0\n");
         foreach (var file in files)
         {
-            // Paths are single-quoted, so quotes and backslashes inside them must be escaped or
-            // the list line breaks.
+            // Paths are single-quoted, so a quote inside them must be escaped or the list line
+            // breaks.
             sb.Append("file '").Append(Escape(file)).Append("'\n");
             sb.Append("duration ").Append(frameDuration).Append('\n');
         }
@@ -113,11 +113,11 @@ public static class ImageSequence
     }
 
     /// <summary>
-    /// Escapes a path for the concat demuxer: backslashes first (they are
-    /// path separators on Windows), then quotes.
+    /// Escapes a path for the concat demuxer. Inside single quotes every character, backslashes
+    /// included, is literal, so a quote closes the string, is escaped, and opens it again.
     /// </summary>
     private static string Escape(string path) =>
-        path.Replace("\\", "\\\\").Replace("'", "\\'");
+        path.Replace("'", "'\\''");
 
     /// <summary>
     /// Ordinal comparison with embedded numbers compared by value, so

@@ -218,6 +218,9 @@ public sealed class AnnotationSession
     /// <summary>Removes the keyframe at this frame, or the whole track when it is the last one.</summary>
     public async Task DeleteKeyframeAsync(TrackedObject track, int frameIndex)
     {
+        KeyframeAnnotation? keyframe = track.Keyframes.FirstOrDefault(k => k.FrameIndex == frameIndex);
+        if (keyframe == null) return;
+
         // The last keyframe is the object itself - an object with no keyframe has no geometry and
         // nothing to draw, so the whole object goes instead.
         if (track.Keyframes.Count <= 1)
@@ -226,14 +229,11 @@ public sealed class AnnotationSession
             return;
         }
 
-        KeyframeAnnotation? keyframe = track.Keyframes.FirstOrDefault(k => k.FrameIndex == frameIndex);
-        if (keyframe == null) return;
-
         TrackHandle handle = HandleFor(track);
         string removed = keyframe.GeometryJson;
 
         await DeleteKeyframeCoreAsync(track, frameIndex);
-        Record(new DeleteKeyframeStep(this, handle, track.ShapeType, frameIndex, removed));
+        Record(new DeleteKeyframeStep(this, handle, track.ShapeType, frameIndex, removed, keyframe.IsOutside));
         Changed?.Invoke();
     }
 
@@ -292,8 +292,9 @@ public sealed class AnnotationSession
                 // Taken after the upsert, so the step holds the same handle as the keyframe step
                 // recorded just before it.
                 TrackHandle handle = HandleFor(track);
+                bool wasOutside = track.Keyframes.First(k => k.FrameIndex == frameIndex).IsOutside;
                 await SetKeyframeOutsideCoreAsync(handle, frameIndex, isOutside);
-                Record(new SetKeyframeOutsideStep(this, handle, frameIndex, isOutside));
+                Record(new SetKeyframeOutsideStep(this, handle, frameIndex, wasOutside, isOutside));
             });
     }
 
@@ -698,15 +699,17 @@ public sealed class AnnotationSession
         private readonly ShapeType _shapeType;
         private readonly int _frameIndex;
         private readonly string _geometryJson;
+        private readonly bool _isOutside;
 
         public DeleteKeyframeStep(AnnotationSession session, TrackHandle handle, ShapeType shapeType,
-                                  int frameIndex, string geometryJson)
+                                  int frameIndex, string geometryJson, bool isOutside)
         {
             _session = session;
             _handle = handle;
             _shapeType = shapeType;
             _frameIndex = frameIndex;
             _geometryJson = geometryJson;
+            _isOutside = isOutside;
         }
 
         public string Description => "Delete keyframe";
@@ -715,8 +718,12 @@ public sealed class AnnotationSession
         {
             TrackedObject? track = _handle.Current;
             if (track != null)
+            {
                 await _session.UpsertKeyframeCoreAsync(track, _frameIndex,
                     GeometryJson.Deserialize(_shapeType, _geometryJson));
+                if (_isOutside)
+                    await _session.SetKeyframeOutsideCoreAsync(_handle, _frameIndex, true);
+            }
         }
 
         public async Task RedoAsync()
@@ -783,19 +790,21 @@ public sealed class AnnotationSession
         private readonly AnnotationSession _session;
         private readonly TrackHandle _handle;
         private readonly int _frameIndex;
+        private readonly bool _wasOutside;
         private readonly bool _isOutside;
 
-        public SetKeyframeOutsideStep(AnnotationSession session, TrackHandle handle, int frameIndex, bool isOutside)
+        public SetKeyframeOutsideStep(AnnotationSession session, TrackHandle handle, int frameIndex, bool wasOutside, bool isOutside)
         {
             _session = session;
             _handle = handle;
             _frameIndex = frameIndex;
+            _wasOutside = wasOutside;
             _isOutside = isOutside;
         }
 
         public string Description => _isOutside ? "Hide object from frame" : "Show object again";
 
-        public Task UndoAsync() => _session.SetKeyframeOutsideCoreAsync(_handle, _frameIndex, !_isOutside);
+        public Task UndoAsync() => _session.SetKeyframeOutsideCoreAsync(_handle, _frameIndex, _wasOutside);
 
         public Task RedoAsync() => _session.SetKeyframeOutsideCoreAsync(_handle, _frameIndex, _isOutside);
     }

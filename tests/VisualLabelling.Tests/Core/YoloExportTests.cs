@@ -137,6 +137,8 @@ public class YoloExportTests
 
         var plan = await service.PlanAsync(new ExportOptions("dedupe", YoloTask.Detect, MinFrameDifference: 5));
         Assert.Equal([0, 3], plan.Frames.Select(f => f.Frame).Order());
+        var withBackground = await service.PlanAsync(new ExportOptions("background", YoloTask.Detect, BackgroundFraction: 1, MinFrameDifference: 5));
+        Assert.Equal([0, 3], withBackground.Frames.Select(f => f.Frame).Order());
 
         var all = await service.PlanAsync(new ExportOptions("all", YoloTask.Detect));
         Assert.Equal(6, all.Frames.Count);

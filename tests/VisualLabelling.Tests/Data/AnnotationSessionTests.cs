@@ -49,6 +49,23 @@ public class AnnotationSessionTests
     }
 
     [Fact]
+    public async Task Keyframe_delete_keeps_an_object_without_a_keyframe_there_and_undo_keeps_the_hidden_flag()
+    {
+        var (env, session, label, video) = await OpenAsync();
+        using var _ = env;
+        var track = await session.CreateTrackAsync(label.Id, ShapeType.Box, 0, Box(0));
+        await session.DeleteKeyframeAsync(track, 7);
+        Assert.Single(await env.Annotations.GetTracksAsync(video.Id));
+
+        await session.UpsertKeyframeAsync(track, 10, Box(100));
+        await session.SetOutsideAsync(track, 10, true);
+        await session.DeleteKeyframeAsync(track, 10);
+        await session.UndoAsync();
+        Assert.True(Assert.Single(await env.Annotations.GetTracksAsync(video.Id)).Keyframes.Single(k => k.FrameIndex == 10).IsOutside);
+        Assert.Empty(session.GetEffective(12));
+    }
+
+    [Fact]
     public async Task Deleted_track_comes_back_whole_on_undo_and_goes_again_on_redo()
     {
         var (env, session, label, video) = await OpenAsync();

@@ -47,12 +47,12 @@ public class VideoServiceTests
     {
         using var env = new TestProject();
         var project = await env.CreateAsync();
-        var folder = Path.Combine(env.Root, "shots");
+        var folder = Path.Combine(env.Root, "Anna's shots");
         foreach (var (name, color) in new[] { ("frame_10.png", "blue"), ("frame_2.png", "red"), ("frame_1.png", "green") })
             Clips.Image(folder, name, color: color);
 
         var video = await env.Videos.ImportImageFolderAsync(folder);
-        Assert.Equal((MediaKind.ImageSequence, 3, 64, 48, "shots"), (video.MediaKind, video.FrameCount, video.Width, video.Height, video.DisplayName));
+        Assert.Equal((MediaKind.ImageSequence, 3, 64, 48, "Anna's shots"), (video.MediaKind, video.FrameCount, video.Width, video.Height, video.DisplayName));
         var frames = Path.Combine(project.FolderPath, video.FramesRelativePath!);
         Assert.Equal(["000000.png", "000001.png", "000002.png"], Directory.GetFiles(frames).Select(Path.GetFileName).Order());
         // Natural order: frame_1, frame_2, frame_10.
