@@ -93,6 +93,10 @@ public class EditingTests
         Assert.Equal((120d, 110d, 50d, 50d), (moved.X, moved.Y, moved.W, moved.H));
         Assert.Equal((120d, 110d, 70d, 60d), (resized.X, resized.Y, resized.W, resized.H));
 
+        await ShowFrame(page, 5);
+        await Drag(page, (130, 120), (130, 120));
+        Assert.Equal([0, 10], (await t.Env.Annotations.GetTracksAsync(video.Id)).Single(x => x.Id == track.Id).Keyframes.Select(k => k.FrameIndex));
+
         await Key(page, "a", ctrl: true);
         Assert.Equal(2, state.SelectionCount);
         await Key(page, "Escape");

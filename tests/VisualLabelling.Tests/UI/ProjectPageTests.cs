@@ -2,6 +2,7 @@ using Bunit;
 using VisualLabelling.Core.Licensing;
 using VisualLabelling.Core.Models;
 using VisualLabelling.Tests.Support;
+using VisualLabelling.UI.Components;
 using VisualLabelling.UI.Pages;
 
 namespace VisualLabelling.Tests.UI;
@@ -74,6 +75,11 @@ public class ProjectPageTests
         Assert.Equal(["wrist", "thumb", "index"], schema.Keypoints);
         Assert.Equal([[0, 1], [0, 2]], schema.Edges);
         Assert.Equal([0, 2, 1], schema.FlipIdx!);
+
+        var saved = (await t.Env.Labels.GetLabelsAsync())[0];
+        var editor = t.Ui.Render<LabelSchemaEditor>(p => p.Add(e => e.Label, saved));
+        editor.Render(p => p.Add(e => e.Label, new Label { Id = label.Id + 1, Name = "car" }));
+        Assert.Equal(["", ""], editor.FindAll("textarea").Select(e => e.GetAttribute("value")));
     }
 
     [Fact]

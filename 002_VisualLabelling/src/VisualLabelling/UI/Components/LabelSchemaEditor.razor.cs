@@ -23,6 +23,7 @@ public class LabelSchemaEditor : ComponentBase
     string _edges = "";   //  one edge per line, "a b"
     string _flip = "";     //  optional, comma separated
     string? _error;
+    int? _labelId;         //  the label the fields were filled for
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -36,7 +37,7 @@ public class LabelSchemaEditor : ComponentBase
         builder.AddMarkupContent(5, " Keypoint names (one per line, in placement order) ");
         builder.OpenElement(6, "textarea");
         builder.AddAttribute(7, "rows", "6");
-        builder.AddAttribute(8, "placeholder", "nose&#10;left_eye&#10;right_eye");
+        builder.AddAttribute(8, "placeholder", "nose\nleft_eye\nright_eye");
         builder.AddAttribute(9, "value", BindConverter.FormatValue(_names, culture: null));
         builder.AddAttribute(10, "onchange",
             EventCallback.Factory.CreateBinder(this, value => _names = value ?? "", _names, culture: null));
@@ -51,7 +52,7 @@ public class LabelSchemaEditor : ComponentBase
         builder.AddMarkupContent(14, "<code>0 1</code>) ");
         builder.OpenElement(15, "textarea");
         builder.AddAttribute(16, "rows", "6");
-        builder.AddAttribute(17, "placeholder", "0 1&#10;0 2");
+        builder.AddAttribute(17, "placeholder", "0 1\n0 2");
         builder.AddAttribute(18, "value", BindConverter.FormatValue(_edges, culture: null));
         builder.AddAttribute(19, "onchange",
             EventCallback.Factory.CreateBinder(this, value => _edges = value ?? "", _edges, culture: null));
@@ -112,10 +113,16 @@ public class LabelSchemaEditor : ComponentBase
 
     protected override void OnParametersSet()
     {
-        // A label without a schema leaves the fields as they are; for a new label they start
+        // A label without a schema keeps what was typed for it; another label's fields start
         // empty.
         var schema = KeypointSchema.FromJson(Label.KeypointSchemaJson);
-        if (schema is null) return;
+        bool otherLabel = _labelId != Label.Id;
+        _labelId = Label.Id;
+        if (schema is null)
+        {
+            if (otherLabel) _names = _edges = _flip = "";
+            return;
+        }
 
         _names = string.Join('\n', schema.Keypoints);
         _edges = string.Join('\n', schema.Edges.Select(e => $"{e[0]} {e[1]}"));

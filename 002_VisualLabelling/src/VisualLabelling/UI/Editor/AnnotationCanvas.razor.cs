@@ -749,6 +749,8 @@ public class AnnotationCanvas : ComponentBase, IAsyncDisposable
                 foreach (var track in _dragTracks)
                 {
                     if (!_editGhosts.TryGetValue(track.Id, out var ghost)) continue;
+                    // A click that never moved leaves the ghost as it was and writes no keyframe.
+                    if (GeometryJson.Serialize(ghost) == GeometryJson.Serialize(_dragOrigins[track.Id])) continue;
                     // Normalize first so a negative width or height from resizing becomes a proper
                     // box, then clamp it to the frame.
                     IGeometry geometry = ghost is BoxGeometry movedBox ? ClampBox(movedBox.Normalized()) : ghost;
@@ -774,7 +776,12 @@ public class AnnotationCanvas : ComponentBase, IAsyncDisposable
 
     private async Task OnDoubleClick(MouseEventArgs e)
     {
-        if (_mode == Mode.DrawingPolygon && _polyDraft.Count >= 3) { await CommitPolygonDraft(); StateHasChanged(); return; }
+        if (_mode == Mode.DrawingPolygon && _polyDraft.Count >= 3)
+        {
+            // Both presses of the double-click placed a vertex on the same spot; the second goes.
+            if (_polyDraft.Count > 3 && _polyDraft[^1] == _polyDraft[^2]) _polyDraft.RemoveAt(_polyDraft.Count - 1);
+            await CommitPolygonDraft(); StateHasChanged(); return;
+        }
 
         // double-click on a polygon edge inserts a vertex there
         if (State.Tool == EditorTool.Select && State.SelectedTrackId is int selectedId

@@ -247,11 +247,12 @@ public class ProjectListPage : ComponentBase, IDisposable
     {
         License.Changed += OnLicenseChanged;
 
-        // When a project is already open, the page sends the user straight to it. It skips loading
-        // recents because the page is being left.
+        // When a project is already open, the page sends the user straight to it, in place of this
+        // page in the history so that Back does not come here again. It skips loading recents
+        // because the page is being left.
         if (Projects.Current is not null)
         {
-            Nav.NavigateTo("project", replace: false);
+            Nav.NavigateTo("project", replace: true);
             return;
         }
 
