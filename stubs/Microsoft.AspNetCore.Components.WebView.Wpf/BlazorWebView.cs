@@ -1,5 +1,5 @@
 // Stand-in for the Microsoft.AspNetCore.Components.WebView.Wpf package, which this registry does
-// not serve. It holds only the members the desktop host (004) calls, so the host compiles off
+// not serve. It holds only the members the desktop host calls, so the host compiles off
 // Windows; WPF does not run here, so the control hosts nothing. On Windows the host references
 // the real package instead.
 using System.Collections.ObjectModel;
