@@ -1,24 +1,14 @@
-using global::VisualLabelling.UI;
-using global::VisualLabelling.UI.Components;
-using global::VisualLabelling.UI.Editor;
-using global::VisualLabelling.UI.Layout;
-using global::VisualLabelling.UI.Pages;
-using global::VisualLabelling.Core.Abstractions;
-using global::VisualLabelling.Core.Licensing;
-using global::VisualLabelling.Core.Models;
-using global::VisualLabelling.Core.Services;
-using global::System;
-using global::System.Collections.Generic;
-using global::System.Globalization;
-using global::System.Linq;
-using global::System.Threading.Tasks;
-using global::Microsoft.AspNetCore.Components;
-using global::Microsoft.AspNetCore.Components.Forms;
-using global::Microsoft.AspNetCore.Components.Rendering;
-using global::Microsoft.AspNetCore.Components.Routing;
-using global::Microsoft.AspNetCore.Components.Web;
-using global::Microsoft.JSInterop;
-using global::__Blazor.VisualLabelling.UI.Pages.EditorPage;
+using System.Globalization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
+using VisualLabelling.Core.Abstractions;
+using VisualLabelling.Core.Licensing;
+using VisualLabelling.Core.Models;
+using VisualLabelling.Core.Services;
+using VisualLabelling.UI.Components;
+using VisualLabelling.UI.Editor;
 
 namespace VisualLabelling.UI.Pages;
 
@@ -29,15 +19,15 @@ namespace VisualLabelling.UI.Pages;
 [Route("/editor/{VideoId:int}")]
 public class EditorPage : ComponentBase, IAsyncDisposable
 {
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private NavigationManager Nav { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private IMediaUrlProvider MediaUrls { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private IAnnotationService Annotations { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private ILabelService Labels { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private IVideoService Videos { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private IProjectManager Projects { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private ILicenseService License { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.InjectAttribute] private IJSRuntime JS { get; set; } = default!;
-	[global::Microsoft.AspNetCore.Components.ParameterAttribute] public int VideoId { get; set; }
+	[Inject] private NavigationManager Nav { get; set; } = default!;
+	[Inject] private IMediaUrlProvider MediaUrls { get; set; } = default!;
+	[Inject] private IAnnotationService Annotations { get; set; } = default!;
+	[Inject] private ILabelService Labels { get; set; } = default!;
+	[Inject] private IVideoService Videos { get; set; } = default!;
+	[Inject] private IProjectManager Projects { get; set; } = default!;
+	[Inject] private ILicenseService License { get; set; } = default!;
+	[Inject] private IJSRuntime JS { get; set; } = default!;
+	[Parameter] public int VideoId { get; set; }
 
 	private EditorState? _state;
 
@@ -92,7 +82,10 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 			// The editor state is cascaded as fixed, so children never get change notifications
 			// from this value. Changes reach them through the state's own Changed event and the
 			// re-render it triggers.
-			TypeInference.CreateCascadingValue_0(builder, 5, 6, _state, 7, true, 8, (RenderFragment)delegate(RenderTreeBuilder builder2)
+			builder.OpenComponent<CascadingValue<EditorState>>(5);
+			builder.AddComponentParameter(6, "Value", _state);
+			builder.AddComponentParameter(7, "IsFixed", true);
+			builder.AddComponentParameter(8, "ChildContent", (RenderFragment)delegate(RenderTreeBuilder builder2)
 			{
 
 				builder2.OpenElement(9, "div");
@@ -185,18 +178,18 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 				builder2.AddAttribute(60, "onpointerdown", EventCallback.Factory.Create<PointerEventArgs>(this, OnStagePointerDown));
 				builder2.AddAttribute(61, "onpointermove", EventCallback.Factory.Create<PointerEventArgs>(this, OnStagePointerMove));
 				builder2.AddAttribute(62, "onpointerup", EventCallback.Factory.Create<PointerEventArgs>(this, OnStagePointerUp));
-				builder2.AddElementReferenceCapture(63, delegate(ElementReference __value)
+				builder2.AddElementReferenceCapture(63, delegate(ElementReference value)
 				{
-					_stageEl = __value;
+					_stageEl = value;
 				});
 				builder2.OpenElement(64, "div");
 				builder2.AddAttribute(65, "class", "vl-video-wrapper");
 				// Invariant culture keeps the decimal point as '.', so the CSS transform stays
 				// valid under locales that use a comma.
 				builder2.AddAttribute(66, "style", "transform: translate(" + Px(_state.PanX) + ", " + Px(_state.PanY) + ") scale(" + _state.Zoom.ToString("0.####", CultureInfo.InvariantCulture) + "); transform-origin: center center;");
-				builder2.AddElementReferenceCapture(67, delegate(ElementReference __value)
+				builder2.AddElementReferenceCapture(67, delegate(ElementReference value)
 				{
-					_wrapperEl = __value;
+					_wrapperEl = value;
 				});
 				builder2.OpenComponent<VideoPlayer>(68);
 				builder2.AddComponentParameter(69, "Src", MediaUrls.GetMediaUrl(_state.Video.MediaRelativePath));
@@ -224,6 +217,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 				builder2.CloseElement();
 				builder2.CloseElement();
 			});
+			builder.CloseComponent();
 		}
 		if (_upgradeShown)
 		{
@@ -253,12 +247,11 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		}
 		if (_state != null)
 		{
-			EditorState state = _state;
 			// Registered only once, so other parts of the editor can ask for a refit through the
 			// state.
-			if (state.FitHandler == null)
+			if (_state.FitHandler == null)
 			{
-				state.FitHandler = FitToStageAsync;
+				_state.FitHandler = FitToStageAsync;
 			}
 			// _fitted is set before the await, so a render that happens while the fit is still
 			// running does not start a second fit.
@@ -276,16 +269,16 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		{
 			// The 32 is passed to the canvas module's fitScale. A result of zero or less is
 			// ignored and keeps the current zoom.
-			double num = await _canvasModule.InvokeAsync<double>("fitScale", _stageEl, _wrapperEl, 32);
-			if (num > 0.0)
+			double scale = await _canvasModule.InvokeAsync<double>("fitScale", _stageEl, _wrapperEl, 32);
+			if (scale > 0.0)
 			{
 				// Fitting always resets the pan to the centre.
-				_state.SetZoomPan(num, 0.0, 0.0);
+				_state.SetZoomPan(scale, 0.0, 0.0);
 			}
 		}
 	}
 
-	[global::Microsoft.JSInterop.JSInvokableAttribute]
+	[JSInvokable]
 	public async Task OnGlobalKeyJs(string key, bool shift, bool ctrl)
 	{
 		if (_state == null)
@@ -352,7 +345,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 			}
 			case "ArrowLeft":
 			{
-				await _state.StepAsync(shift ? (-10) : (-1));
+				await _state.StepAsync(shift ? -10 : -1);
 				break;
 			}
 			case "ArrowRight":
@@ -416,14 +409,14 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 			}
 			default:
 			{
-				// Keys '1' to '9' select labels 0 to 8; for example '3' minus 49 gives index 2.
+				// Keys '1' to '9' select labels 0 to 8; for example '3' minus '1' gives index 2.
 				// '0' and any longer key name are ignored.
 				if (key.Length == 1)
 				{
 					char c = key[0];
 					if (c >= '1' && c <= '9')
 					{
-						SelectLabelByIndex(key[0] - 49);
+						SelectLabelByIndex(c - '1');
 					}
 				}
 
@@ -464,15 +457,11 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		{
 			return;
 		}
-		using (IEnumerator<TrackedObject> enumerator = _state.SelectedTracks().GetEnumerator())
+		foreach (TrackedObject track in _state.SelectedTracks())
 		{
-			while (enumerator.MoveNext())
+			if (track.Keyframes.Any((KeyframeAnnotation k) => k.FrameIndex == _state.CurrentFrame))
 			{
-				TrackedObject obj = enumerator.Current;
-				if (obj.Keyframes.Any((KeyframeAnnotation k) => k.FrameIndex == _state.CurrentFrame))
-				{
-					await _state.Annotations.DeleteKeyframeAsync(obj, _state.CurrentFrame);
-				}
+				await _state.Annotations.DeleteKeyframeAsync(track, _state.CurrentFrame);
 			}
 		}
 	}
@@ -539,7 +528,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		await state.Annotations.LoadAsync();
 		// Subscribed before publishing the state, and removed in Detach, so the session and the
 		// editor stay paired.
-		state.Annotations.Changed += new Action(state.NotifyAnnotationsChanged);
+		state.Annotations.Changed += state.NotifyAnnotationsChanged;
 		if (state.Labels.Count > 0)
 		{
 			state.SetSelectedLabel(state.Labels[0]);
@@ -562,8 +551,8 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		{
 			// Exponential zoom, so equal wheel steps give equal ratios. For example DeltaY = -100
 			// gives about 1.0015^100 ≈ 1.16, a 16% zoom in; +100 divides by the same factor.
-			double num = Math.Pow(1.0015, 0.0 - e.DeltaY);
-			_state.SetZoomPan(_state.Zoom * num, _state.PanX, _state.PanY);
+			double factor = Math.Pow(1.0015, -e.DeltaY);
+			_state.SetZoomPan(_state.Zoom * factor, _state.PanX, _state.PanY);
 		}
 	}
 
@@ -623,7 +612,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 			{
 				// The keys module is told to remove its listeners before its reference is
 				// released.
-				await _keysModule.InvokeVoidAsync("dispose", Array.Empty<object>());
+				await _keysModule.InvokeVoidAsync("dispose");
 				await _keysModule.DisposeAsync();
 			}
 			if (_canvasModule != null)
