@@ -98,7 +98,7 @@ public class ObjectListPanel : ComponentBase, IDisposable
             __builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, (MouseEventArgs e) => SelectAndJump(track, e.ShiftKey)));
             __builder.OpenElement(11, "span");
             __builder.AddAttribute(12, "class", "vl-swatch");
-            __builder.AddAttribute(13, "style", "background:" + (track.Label.ColorHex));
+            __builder.AddAttribute(13, "style", "background:" + track.Label.ColorHex);
             __builder.CloseElement();
             __builder.AddMarkupContent(14, "\r\n            ");
             __builder.OpenElement(15, "span");
@@ -354,7 +354,7 @@ public class ObjectListPanel : ComponentBase, IDisposable
                     __builder.AddAttribute(127, "title", "The object leaves the scene: this is the last frame it appears on");
                     __builder.AddAttribute(128, "disabled", !free);
                     // The current frame becomes the last frame the object appears on (inclusive),
-                    // which matches the <= check at line 187.
+                    // which matches the <= check in atWhereItWasHidden above.
                     __builder.AddAttribute(129, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => State.Annotations.SetTrackEndAsync(selected, State.CurrentFrame)));
                     __builder.AddMarkupContent(130, "\r\n                    End object at this frame\r\n                ");
                     __builder.CloseElement();
