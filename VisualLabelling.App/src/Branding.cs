@@ -19,31 +19,31 @@ internal static class Branding
         // Roaming application data is per user, so each Windows account gets its own settings,
         // logs and acceptance record.
         var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var databaseRoot = Path.Combine(roaming, ProductName);
+        var dataRoot = Path.Combine(roaming, ProductName);
         var legacyRoot = Path.Combine(roaming, LegacyFolderName);
 
         try
         {
             // Migration runs only when the new folder is absent, so it happens at most once and
             // never touches an existing new folder.
-            if (!Directory.Exists(databaseRoot) && Directory.Exists(legacyRoot))
+            if (!Directory.Exists(dataRoot) && Directory.Exists(legacyRoot))
             {
-                Directory.CreateDirectory(databaseRoot);
+                Directory.CreateDirectory(dataRoot);
                 foreach (var file in Directory.GetFiles(legacyRoot))
                 {
                     // Only top-level files are copied, not subfolders; overwrite false leaves any
                     // file already present untouched.
-                    File.Copy(file, Path.Combine(databaseRoot, Path.GetFileName(file)), overwrite: false);
+                    File.Copy(file, Path.Combine(dataRoot, Path.GetFileName(file)), overwrite: false);
                 }
             }
             // Creates the folder when no legacy data existed; a no-op when it already exists.
-            Directory.CreateDirectory(databaseRoot);
+            Directory.CreateDirectory(dataRoot);
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
         // Returned even when creation failed, so later writes into it may fail and are left to
         // their own handlers.
-        return databaseRoot;
+        return dataRoot;
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public partial class MainWindow : System.Windows.Window
         {
             App.LogCrash(ex);
             MessageBox.Show("Could not map the project folder for video playback:\n\n" + ex.Message,
-                "AnnotateIX", MessageBoxButton.OK, MessageBoxImage.Error);
+                Branding.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
