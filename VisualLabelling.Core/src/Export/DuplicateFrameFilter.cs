@@ -18,7 +18,7 @@ public static class DuplicateFrameFilter
 
     public static FrameSignature Signature(IEnumerable<EffectiveAnnotation> annotations, int width, int height)
     {
-        var shapes = new List<(int, double, double, double, double)>();
+        var shapes = new List<(int TrackId, double CentreX, double CentreY, double W, double H)>();
         bool hasKeyframe = false;
         // Clamping to 1 avoids dividing by zero, so a zero width or height still yields finite
         // fractions.
@@ -39,7 +39,7 @@ public static class DuplicateFrameFilter
         }
         // Sorting by track id lets AnnotationsMoved pair shapes by index; two shapes on one track
         // keep their insertion order.
-        shapes.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+        shapes.Sort((a, b) => a.TrackId.CompareTo(b.TrackId));
         return new FrameSignature(hasKeyframe, shapes);
     }
 
@@ -75,17 +75,17 @@ public static class DuplicateFrameFilter
             // becomes the reference for later frames of its video.
             if (!hashes.TryGetValue(key, out ulong hash)) { keptKeys.Add(key); continue; }   // no cached hash
 
-            var f_Signature = signatureOf(f);
+            var signature = signatureOf(f);
             // A frame is dropped only when all four hold; the first frame of each video has no
             // previous entry and is always kept.
             if (previousPerVideo.TryGetValue(v, out var prev)
                 && FrameHasher.Distance(prev.Hash, hash) < minDifferentBits
-                && !f_Signature.HasKeyframe
-                && !AnnotationsMoved(prev.Signature, f_Signature, minAnnotationShift)) continue;   // near-duplicate of the last kept frame
+                && !signature.HasKeyframe
+                && !AnnotationsMoved(prev.Signature, signature, minAnnotationShift)) continue;   // near-duplicate of the last kept frame
 
             // Only kept frames become the reference, so a slow drift is measured against the last
             // kept frame, not against each dropped one.
-            previousPerVideo[v] = (hash, f_Signature);
+            previousPerVideo[v] = (hash, signature);
             keptKeys.Add(key);
         }
 

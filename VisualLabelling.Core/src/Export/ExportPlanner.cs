@@ -74,20 +74,20 @@ public static class ExportPlanner
         // Near-duplicate cleanup. Needs decoded frames (hashes supplied by the caller); callers without the hook skip it.
         if (options.MinFrameDifference > 0 && frameHashes is not null)
         {
-            var vh = new Dictionary<(int, int), ulong>();
+            var hashes = new Dictionary<(int, int), ulong>();
             foreach (var (vid, _, _, _) in perVideo)
             {
                 ct.ThrowIfCancellationRequested();
                 // A later hash for the same video and frame overwrites an earlier one.
-                foreach (var (f, h) in await frameHashes(vid, ct)) vh[(vid.Id, f)] = h;
+                foreach (var (f, h) in await frameHashes(vid, ct)) hashes[(vid.Id, f)] = h;
             }
             items = DuplicateFrameFilter.Keep(items,
-                i => i.Item1.Id, i => i.Item2,
-                i => DuplicateFrameFilter.Signature(i.Item3, i.Item1.Width, i.Item1.Height),
-                vh, options.MinFrameDifference, 0.02);
+                i => i.Video.Id, i => i.Frame,
+                i => DuplicateFrameFilter.Signature(i.Annotations, i.Video.Width, i.Video.Height),
+                hashes, options.MinFrameDifference, DuplicateFrameFilter.DefaultMinAnnotationShift);
             if (items.Count == 0)
                 throw new InvalidOperationException("Every frame was filtered out as a near-duplicate. Lower the similarity threshold.");
-            var survivors = items.Select(i => (i.Item1.Id, i.Item2)).ToHashSet();
+            var survivors = items.Select(i => (i.Video.Id, i.Frame)).ToHashSet();
             for (int k = 0; k < perVideo.Count; k++)   // background pass works off the kept set
             {
                 var (video, annotatedSet, _, endFrame) = perVideo[k];

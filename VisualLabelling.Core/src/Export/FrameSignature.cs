@@ -9,8 +9,9 @@ namespace VisualLabelling.Core.Export;
 /// Whether a keyframe lands exactly on this frame.
 /// </param>
 /// <param name="Shapes">
-/// The shapes on this frame, each as a label id and a box.
+/// The shapes on this frame, each as its track id and its box's centre and size, as fractions of
+/// the frame.
 /// </param>
 public sealed record FrameSignature(
     bool HasKeyframe,
-    IReadOnlyList<(int LabelId, double X, double Y, double W, double H)> Shapes);
+    IReadOnlyList<(int TrackId, double CentreX, double CentreY, double W, double H)> Shapes);
