@@ -326,7 +326,7 @@ public sealed class EditorState
         foreach (var id in gone) _selectedTrackIds.Remove(id);
         // Only reassign the primary when it was itself removed. A surviving primary stays put, so
         // the transform panel keeps pointing at the shape the user chose.
-        if (SelectedTrackId is int id0 && !_selectedTrackIds.Contains(id0))
+        if (SelectedTrackId is int primaryId && !_selectedTrackIds.Contains(primaryId))
             SelectedTrackId = _selectedTrackIds.Count > 0 ? _selectedTrackIds.First() : null;
         Changed?.Invoke();
     }

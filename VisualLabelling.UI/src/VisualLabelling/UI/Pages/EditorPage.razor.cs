@@ -459,7 +459,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		}
 		foreach (TrackedObject track in _state.SelectedTracks())
 		{
-			if (track.Keyframes.Any((KeyframeAnnotation k) => k.FrameIndex == _state.CurrentFrame))
+			if (track.Keyframes.Any(k => k.FrameIndex == _state.CurrentFrame))
 			{
 				await _state.Annotations.DeleteKeyframeAsync(track, _state.CurrentFrame);
 			}
@@ -481,7 +481,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		{
 			return;
 		}
-		KeyframeAnnotation? target = ((direction < 0) ? track.Keyframes.Where((KeyframeAnnotation k) => k.FrameIndex < _state.CurrentFrame).LastOrDefault() : track.Keyframes.FirstOrDefault((KeyframeAnnotation k) => k.FrameIndex > _state.CurrentFrame));
+		KeyframeAnnotation? target = direction < 0 ? track.Keyframes.Where(k => k.FrameIndex < _state.CurrentFrame).LastOrDefault() : track.Keyframes.FirstOrDefault(k => k.FrameIndex > _state.CurrentFrame);
 		if (target != null)
 		{
 			await _state.SeekToFrameAsync(target.FrameIndex);
