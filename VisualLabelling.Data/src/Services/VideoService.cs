@@ -104,7 +104,7 @@ public sealed class VideoService : IVideoService
         }
 
         progress?.Report("Creating thumbnail…");
-        string thumbRelative = Path.Combine("media", stem + "." + uniqueId + ".thumb.jpg");
+        string? thumbRelative = Path.Combine("media", stem + "." + uniqueId + ".thumb.jpg");
         string mediaFull = Path.Combine(project.FolderPath, mediaRelative);
 
         // Half a second in, or the midpoint of very short clips.
@@ -259,7 +259,7 @@ public sealed class VideoService : IVideoService
         progress?.Report("Creating thumbnail…");
 
         // Frame 0. If this fails it is non-fatal.
-        string thumbRelative = Path.Combine("media", $"{stem}.{uniqueId}.thumb.jpg");
+        string? thumbRelative = Path.Combine("media", $"{stem}.{uniqueId}.thumb.jpg");
         try
         {
             await FFMpeg.SnapshotAsync(

@@ -144,7 +144,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 				}
 				else
 				{
-					string toolRefusal = _state.ToolRefusal;
+					string? toolRefusal = _state.ToolRefusal;
 					if (toolRefusal != null)
 					{
 						builder2.OpenElement(42, "div");
@@ -513,7 +513,7 @@ public class EditorPage : ComponentBase, IAsyncDisposable
 		// The old state's handlers are removed before loading, so a discarded state can no longer
 		// re-render this page.
 		Detach();
-		Video video = await Videos.GetVideoAsync(VideoId);
+		Video? video = await Videos.GetVideoAsync(VideoId);
 		if (video == null)
 		{
 			Nav.NavigateTo("project");

@@ -19,11 +19,11 @@ public class ProjectListPage : ComponentBase, IDisposable
 
     private List<RecentProject> _recents = new();
     private bool _showNewForm;
-    private string _error;
+    private string? _error;
     private string _newName = "";
 
     private ProFeature? _upgradeFeature;
-    private string _upgradeReason;
+    private string? _upgradeReason;
     private bool _upgradeShown;
 
     /// <summary>How much of a video a free project can annotate.</summary>
@@ -367,7 +367,7 @@ public class ProjectListPage : ComponentBase, IDisposable
     /// <summary>
     /// A null feature with a null reason shows the general Pro overview, not a specific limit.
     /// </summary>
-    private void ShowUpgrade(ProFeature? feature, string reason)
+    private void ShowUpgrade(ProFeature? feature, string? reason)
     {
         _upgradeFeature = feature;
         _upgradeReason = reason;
