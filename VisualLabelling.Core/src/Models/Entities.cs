@@ -109,11 +109,11 @@ public class TrackedObject
     public int Id { get; set; }
     public int VideoId { get; set; }
     public int LabelId { get; set; }
+    public int TrackNumber { get; set; }
     /// <summary>
     /// ShapeType decides how every keyframe's GeometryJson is deserialized, so all keyframes of a
     /// track must hold that same shape kind.
     /// </summary>
-    public int TrackNumber { get; set; }
     public ShapeType ShapeType { get; set; }
 
     /// <summary>
