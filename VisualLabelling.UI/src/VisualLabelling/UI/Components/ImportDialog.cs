@@ -336,9 +336,8 @@ public class ImportDialog : ComponentBase
 
         try
         {
-            var result = await Importer.ImportYoloAsync(
+            _result = await Importer.ImportYoloAsync(
                 Video.Id, _folder, _task, _mapping, progress);
-            _result = result;
         }
         catch (Exception ex) { _error = ex.Message; }
         finally { _running = false; }
